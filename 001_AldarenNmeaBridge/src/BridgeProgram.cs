@@ -10,6 +10,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Aldaren.NmeaDemo;
+using Decoder=Aldaren.NmeaDemo.Decoder;
 
 namespace Aldaren.NmeaBridge {
  internal sealed class SerialConnection:IConnection,IDisposable{

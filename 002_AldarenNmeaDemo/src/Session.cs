@@ -1,6 +1,5 @@
 namespace Aldaren.NmeaDemo {
  using System; using System.Collections.Generic; using System.Diagnostics; using System.Globalization; using System.IO; using System.Linq; using System.Text; using System.Threading;
- public interface IConnection:IDisposable{void Open();int Read(byte[]buffer,int offset,int count);void Write(byte[]buffer,int offset,int count);}
  public sealed class Session {
   const long CaptureLimit=16*1024*1024;
   readonly object gate=new object();
