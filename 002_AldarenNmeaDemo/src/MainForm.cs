@@ -31,12 +31,12 @@ public MainForm(){
  top.Controls.AddRange(new Control[]{new Label{Text="Port",AutoSize=true},port,new Label{Text="Baud",AutoSize=true},baud,new Label{Text="Adapter",AutoSize=true},adapter,new Label{Text="Notes",AutoSize=true},notes,simulation,start,receiveAll,stop});
  // The Fill control is added first so that it is docked last, into the space the others leave.
  Controls.AddRange(new Control[]{rows,events,status,top});
- start.Click+=(s,e)=>{session=new Session(port.Text.Trim(),int.Parse(baud.Text),adapter.Text,notes.Text,simulation.Checked);session.Start();Show(session.Snapshot());};
+ start.Click+=(s,e)=>{session=new Session(port.Text.Trim(),int.Parse(baud.Text),adapter.Text,notes.Text,simulation.Checked);session.Start();ShowView(session.Snapshot());};
  receiveAll.Click+=(s,e)=>session.RequestReceiveAll();
  stop.Click+=(s,e)=>session.Stop();
- timer.Tick+=(s,e)=>{if(session!=null)Show(session.Snapshot());};timer.Start();
+ timer.Tick+=(s,e)=>{if(session!=null)ShowView(session.Snapshot());};timer.Start();
 }
-void Show(View v){
+void ShowView(View v){
  Func<double,string> f=x=>x.ToString("F1",CultureInfo.InvariantCulture);
  status.Text="State: "+v.State+"\nIdentity: "+v.Identity+"\nFolder: "+v.Folder+"\nBytes: "+v.Bytes+"; frames: "+v.Frames+"; messages: "+v.Messages+"; errors: "+v.Errors+"; dropped keys: "+v.DroppedKeys
   +"\nSeconds: "+f(v.Seconds)+"; since last message (-1=none): "+f(v.SecondsSinceMessage)+"; working set MB: "+f(v.WorkingMB)+"; managed heap MB: "+f(v.ManagedMB);
