@@ -105,7 +105,8 @@ namespace Aldaren.NmeaBridge {
   }
   void SetMode(int requested,bool duringStop){
    try{Query(17,new byte[]{(byte)requested,(byte)(requested>>8)},1200,true,duringStop,false);}
-   catch(TimeoutException){
+   // A query cut short by Stop is no lost acknowledgement, so the rate stays for the restoration.
+   catch(TimeoutException) when(!stop||duringStop){
     ((IDisposable)connection).Dispose();connection=null;
     // A lost mode-change acknowledgement is taken to mean the gateway moved to the other line
     // rate, so the port is reopened at the rate it was not using, toggling between 115200 and
@@ -331,6 +332,11 @@ namespace Aldaren.NmeaBridge {
     var switchThread=new Thread(()=>baudSwitch.Run(115200));switchThread.Start();
     Wait(()=>Has(switchingLines,"READY|230400|59|4|2"),"mode switch can change COM baud");
     baudSwitch.Stop();Check(switchThread.Join(4000)&&switching.Mode==4&&switching.Closed,"baud-switch restoration and release");
+    // A stop while the switch waits for its acknowledgement is no lost acknowledgement: the rate stays and the mode is restored.
+    var stopping=new MockConnection(4,59){SuppressFirstModeSetResponse=true};var stoppingBauds=new List<int>();var stoppingLines=new List<string>();
+    var stopSwitch=new Engine(b=>{stoppingBauds.Add(b);return stopping;},line=>{lock(stoppingLines)stoppingLines.Add(line);});
+    var stopThread=new Thread(()=>stopSwitch.Run(115200));stopThread.Start();Wait(()=>stopping.Mode==2,"mode switch requested");stopSwitch.Stop();
+    Check(stopThread.Join(4000)&&!stoppingBauds.Contains(230400)&&Has(stoppingLines,"RESTORED|4")&&stopping.Closed,"stop during mode switch keeps the rate and restores");
     var queueEngine=new Engine(b=>new MockConnection(1,14),line=>{});
     // This engine is never run, so nothing drains the queue and the 128-entry bound is reached.
     for(int i=0;i<128;i++)Check(queueEngine.Enqueue("ENABLE|59904"),"bounded queue accepts capacity");
