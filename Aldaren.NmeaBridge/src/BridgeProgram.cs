@@ -13,7 +13,7 @@ using Aldaren.NmeaDemo;
 using Decoder=Aldaren.NmeaDemo.Decoder;
 
 namespace Aldaren.NmeaBridge {
- internal sealed class SerialConnection:IConnection,IDisposable{
+ internal sealed class SerialConnection:IConnection{
   readonly SerialPort serial;
   public SerialConnection(string port,int baud){
    serial=new SerialPort(port,baud,Parity.None,8,StopBits.One);
@@ -53,7 +53,7 @@ namespace Aldaren.NmeaBridge {
      // before OnFrame can read model and mode.
      var reply=Query(17,new byte[0],750,false,false,false);
      if(reply!=null&&reply.Length>=17)break;
-     ((IDisposable)connection).Dispose();connection=null;
+     connection.Dispose();connection=null;
     }
     if(connection==null||mode<0)throw new IOException("No Actisense operating-mode response at 115200 or 230400 baud. Check the selected port, USB driver and adapter power.");
     if(model!=14&&model!=27&&model!=59)throw new IOException("Unsupported gateway model ID "+model+". Select an Actisense NGT-1 or NGX-1.");
@@ -70,7 +70,7 @@ namespace Aldaren.NmeaBridge {
     ready=true;
     output("READY|"+baud+"|"+model+"|"+originalMode+"|"+mode);
     // Sent without waiting. The identity reply arrives later through OnFrame as an IDENTITY line.
-    Send(Decoder.Encode((byte)161,new byte[]{65}));
+    Send(Decoder.Encode(161,new byte[]{65}));
     long nextStats=0;
     while(!stop){
      Pump();
@@ -97,7 +97,7 @@ namespace Aldaren.NmeaBridge {
      catch(Exception e){output("ERROR|"+B64("Original adapter mode restoration unconfirmed: "+e.Message));}
     }
     if(connection!=null){
-     try{((IDisposable)connection).Dispose();}catch(Exception e){output("ERROR|"+B64(e.Message));}
+     try{connection.Dispose();}catch(Exception e){output("ERROR|"+B64(e.Message));}
      connection=null;
     }
     output("CLOSED");
@@ -107,7 +107,7 @@ namespace Aldaren.NmeaBridge {
    try{Query(17,new byte[]{(byte)requested,(byte)(requested>>8)},1200,true,duringStop,false);}
    // A query cut short by Stop is no lost acknowledgement, so the rate stays for the restoration.
    catch(TimeoutException) when(!stop||duringStop){
-    ((IDisposable)connection).Dispose();connection=null;
+    connection.Dispose();connection=null;
     // A lost mode-change acknowledgement is taken to mean the gateway moved to the other line
     // rate, so the port is reopened at the rate it was not using, toggling between 115200 and
     // 230400.
@@ -137,7 +137,7 @@ namespace Aldaren.NmeaBridge {
    // PGN 59904 (0x00EA00) becomes 00 EA 00.
    frame[0]=(byte)priority;frame[1]=(byte)pgn;frame[2]=(byte)(pgn>>8);frame[3]=(byte)(pgn>>16);frame[4]=(byte)destination;frame[5]=(byte)payload.Length;
    Array.Copy(payload,0,frame,6,payload.Length);
-   Send(Decoder.Encode((byte)148,frame));
+   Send(Decoder.Encode(148,frame));
    output("SENT|"+pgn);
   }
   void EnsureTransmit(int pgn){
@@ -156,7 +156,7 @@ namespace Aldaren.NmeaBridge {
   byte[] Query(byte bem,byte[] data,int timeout,bool required,bool duringStop=false,bool allowAlreadyEnabled=false){
    // Clears any earlier reply for this BEM so a stale one is not taken as the acknowledgement.
    replies.Remove(bem);
-   Send(Decoder.Encode((byte)161,new byte[]{bem}.Concat(data).ToArray()));
+   Send(Decoder.Encode(161,new byte[]{bem}.Concat(data).ToArray()));
    var watch=Stopwatch.StartNew();
    // Once Stop is set, only queries with duringStop keep pumping, so restoration in the finally
    // block can still wait for its acknowledgement.
@@ -245,7 +245,7 @@ namespace Aldaren.NmeaBridge {
   }
  }
 
- public sealed class MockConnection:IConnection,IDisposable{
+ public sealed class MockConnection:IConnection{
   public int Mode,Model;public bool Closed;public bool FailWrites;public bool FailReads;public bool SuppressFirstModeSetResponse;public bool AlreadyEnabled;
   readonly Queue<byte> pending=new Queue<byte>();
   public readonly List<byte[]> Writes=new List<byte[]>();
@@ -271,9 +271,8 @@ namespace Aldaren.NmeaBridge {
    else if(c==65){
     var id=new byte[32];var nm=Encoding.ASCII.GetBytes(Model==59?"NGX-1 MOCK":"NGT-1 MOCK");Array.Copy(nm,id,nm.Length);Reply(c,id,2);
     var fw=new byte[32];Array.Copy(Encoding.ASCII.GetBytes("TEST FIRMWARE"),fw,13);Reply(c,fw,3);
-    int fast=147;
     // Supplies the fragmented message the self-test waits for as RX|127250.
-    foreach(var x in Decoder.Encode((byte)fast,new byte[]{3,18,241,1,255,35,0,0,0,0,8,0,16,39,0,0,0,0,0}))pending.Enqueue(x);
+    foreach(var x in Decoder.Encode(147,new byte[]{3,18,241,1,255,35,0,0,0,0,8,0,16,39,0,0,0,0,0}))pending.Enqueue(x);
    }
   }
   public int Read(byte[] buffer,int offset,int count){
