@@ -33,8 +33,8 @@ void Complete(){var b=block.ToArray();block.Clear();
  if(b.Length<3){BadLength++;return;}
  // Type D0–DF frames carry a 16-bit length in bytes 1–2 and must be exactly that plus one long.
  // Other types hold id, length, payload and checksum, so 5 payload bytes give 8.
- bool pdu2=b[0]>=0xd0&&b[0]<=0xdf;int data=pdu2?(b.Length<4?-1:b[1]+b[2]*256+1):b[1]+3;
- if(data!=b.Length){BadLength++;return;}
+ bool pdu2=b[0]>=0xd0&&b[0]<=0xdf;int length=pdu2?(b.Length<4?-1:b[1]+b[2]*256+1):b[1]+3;
+ if(length!=b.Length){BadLength++;return;}
  // Only frames whose bytes, checksum included, sum to 0 mod 256 are raised.
  if((b.Sum(x=>x)&0xff)!=0){BadChecksum++;return;}ValidFrames++;if(Frame!=null)Frame(b);}
 public static byte[] Encode(byte id,params byte[] data){if(data.Length>255)throw new ArgumentException("BST type 1 payload exceeds 255 bytes");return Wrap(new[]{id,(byte)data.Length}.Concat(data).ToArray());}

@@ -153,13 +153,13 @@ namespace Aldaren.NmeaDemo {
   void HandleResponse(byte[] b){
    // Reads bytes 10-13 as the status, where 0 means success. The 15-byte minimum checked by the
    // caller covers this read.
-   int request=BitConverter.ToInt32(b,10);
+   int error=BitConverter.ToInt32(b,10);
    if(b[2]==0x11){
     // The first mode reply becomes originalMode, which is the value a restore returns to.
     // modeAckCount lets the restore wait for a fresh reply.
-    if(request==0&&b.Length>=17){observedMode=b[14]|(b[15]<<8);modeAckCount++;if(originalMode==null)originalMode=observedMode;Log("Adapter operating mode="+observedMode+(expectedMode.HasValue?"; expected="+expectedMode.Value:""));}
-    else Log("Operating-mode response error="+request+"; bytes="+b.Length);
-   }else if(b[2]==0x41&&request==0){
+    if(error==0&&b.Length>=17){observedMode=b[14]|(b[15]<<8);modeAckCount++;if(originalMode==null)originalMode=observedMode;Log("Adapter operating mode="+observedMode+(expectedMode.HasValue?"; expected="+expectedMode.Value:""));}
+    else Log("Operating-mode response error="+error+"; bytes="+b.Length);
+   }else if(b[2]==0x41&&error==0){
     int payload=b.Length-15;
     // Four 32-byte text fields at offsets 22, 54, 86 and 118 end at byte 150, which needs a
     // payload of at least 138.
@@ -167,17 +167,17 @@ namespace Aldaren.NmeaDemo {
     else if(payload==6)legacyPart=1;
     else if(payload==32){int number=b[3]>=2&&b[3]<=5?b[3]:++legacyPart;if(number>=2&&number<=5)identityParts[number-2]=PgnNames.Text(b,14,32);}
     identity=string.Join(" | ",identityParts.Select((s,i)=>new[]{"Model: ","FW: ","HW: ","Serial: "}[i]+(s??"pending")));Log("Adapter identity: "+identity);
-   }else if(request!=0&&ids[b[0]]<=50)Log("Adapter response BEM="+b[2].ToString("X2")+", error="+request);
+   }else if(error!=0&&ids[b[0]]<=50)Log("Adapter response BEM="+b[2].ToString("X2")+", error="+error);
   }
   void RunSimulation(){
    identity="SIMULATED adapter - no USB connection";
    int i=0;double nextReport=0;
    while(!stop){
-    // For example, i=5 gives PGN 127250 (5%4=1), byte 5 = 22 and a counter of 500. address[2]
+    // For example, i=5 gives PGN 127250 (5%4=1), byte 5 = 22 and a counter of 500. data[2]
     // wraps every 256 frames.
-    byte[] address=new byte[]{0,0x10,(byte)i,0,0,0,0,0xFF};int id=new[]{128267,127250,130306,127508}[i%4];
-    byte[] payload=new byte[19];payload[0]=3;payload[1]=(byte)id;payload[2]=(byte)(id>>8);payload[3]=(byte)(id>>16);
-    payload[4]=0xFF;payload[5]=(byte)(20+i%3);Array.Copy(BitConverter.GetBytes((uint)(i*100)),0,payload,6,4);payload[10]=8;Array.Copy(address,0,payload,11,8);
+    byte[] data=new byte[]{0,0x10,(byte)i,0,0,0,0,0xFF};int pgn=new[]{128267,127250,130306,127508}[i%4];
+    byte[] payload=new byte[19];payload[0]=3;payload[1]=(byte)pgn;payload[2]=(byte)(pgn>>8);payload[3]=(byte)(pgn>>16);
+    payload[4]=0xFF;payload[5]=(byte)(20+i%3);Array.Copy(BitConverter.GetBytes((uint)(i*100)),0,payload,6,4);payload[10]=8;Array.Copy(data,0,payload,11,8);
     var frame=Decoder.Encode(0x93,payload);AcceptBytes(frame,frame.Length);
     i++;if(clock.Elapsed.TotalSeconds>=nextReport){WriteReport();nextReport=clock.Elapsed.TotalSeconds+10;}
     Thread.Sleep(100);
